@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using Inpos;
+
+namespace InposExtTest
+{
+    public partial class ExtTest : Form
+    {
+        /// <summary>
+        /// Builds the register invoice from the JSON in content: an ExpandoObject whose lines hold
+        /// sale items plus discount rows and whose Payments hold payment type and amount pairs.
+        /// </summary>
+        private dynamic buildInvoiceForLannenia()
+        {
+            dynamic payload = JsonConvert.DeserializeObject(content);
+
+            dynamic lanneniaInvoice = new ExpandoObject();
+
+            List<InposEcrSaleItem> lines = new List<InposEcrSaleItem>();
+            List<dynamic> payments = new List<dynamic>();
+
+            foreach (var saleItem in payload.Sale.AddedSaleItems)
+            {
+                InposEcrSaleItem line = default(InposEcrSaleItem);
+                line.name = (string)saleItem.Name;
+                // Money goes to the register in cents and quantity in thousandths, so 2.5 units at
+                // 12.34 becomes multiplier 2500 and unitPrice 1234; the cast truncates, so a
+                // product just under a whole cent drops one.
+                line.unitPrice = (ulong)(toDouble((object)saleItem.UnitPriceAmount) * 100);
+                line.multiplier = (uint)(toDouble((object)saleItem.ItemQuantity) * 1000);
+                line.discountRate = 0;
+                line.discountAmount = 0;
+                line.section = (byte)section((string)saleItem.TaxGroupCode);
+                line.unit = unit((string)saleItem.UnitCode);
+
+                lines.Add(line);
+
+                // A discount is sent as its own nameless, zero-priced line carrying only
+                // discountAmount, placed right after the item it applies to.
+                if (saleItem.PriceEffect != null)
+                {
+                    line = default(InposEcrSaleItem);
+                    line.name = "";
+                    line.unitPrice = 0;
+                    line.multiplier = 0;
+                    line.discountRate = 0;
+                    line.discountAmount = (ulong)(toDouble((object)saleItem.PriceEffect.Amount) * 100);
+                    line.section = 0;
+                    line.unit = 0;
+                    lines.Add(line);
+                }
+            }
+
+            // A sale-level discount goes last, after every item line.
+            if (payload.Sale.PriceEffect != null)
+            {
+                InposEcrSaleItem cashback = default(InposEcrSaleItem);
+                cashback.name = "";
+                cashback.unitPrice = 0;
+                cashback.multiplier = 0;
+                cashback.discountRate = 0;
+                cashback.discountAmount = (ulong)(toDouble((object)payload.Sale.PriceEffect.Amount) * 100);
+                cashback.section = 0;
+                cashback.unit = 0;
+                lines.Add(cashback);
+            }
+
+            foreach (var payment in payload.Sale.PaymentInformations)
+            {
+                payments.Add(new PaymentDto
+                {
+                    paymentType = paymentType((int)payment.Mediator),
+                    Amount = (ulong)(payment.Amount * 100m)
+                });
+            }
+
+            lanneniaInvoice.lines = lines;
+            lanneniaInvoice.Payments = payments;
+
+            return lanneniaInvoice;
+        }
+    }
+}
