@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Globalization;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Inpos;
@@ -8,6 +10,22 @@ namespace InposExtTest
 {
     public partial class ExtTest : Form
     {
+        private string content;
+
+        private static double toDouble(object value) => Convert.ToDouble(value, CultureInfo.InvariantCulture);
+
+        private static int section(string taxGroupCode) => int.Parse(taxGroupCode, CultureInfo.InvariantCulture);
+
+        private static Unit unit(string unitCode) => (Unit)Enum.Parse(typeof(Unit), unitCode, true);
+
+        private static PaymentType paymentType(int mediator) => (PaymentType)mediator;
+
+        private class PaymentDto
+        {
+            public PaymentType paymentType { get; set; }
+            public ulong Amount { get; set; }
+        }
+
         /// <summary>
         /// Builds the register invoice from the JSON in content: an ExpandoObject whose lines hold
         /// sale items plus discount rows and whose Payments hold payment type and amount pairs.

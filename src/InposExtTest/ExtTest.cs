@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Windows.Forms;
+using ExtTest.Net;
 using Inpos;
 
 namespace InposExtTest
@@ -40,5 +43,23 @@ namespace InposExtTest
             { PaymentType.Credit, "Kredili" }, { PaymentType.Kredi, "Veresiye" }, { PaymentType.AçıkHesap, "Açık Hesap" },
             { PaymentType.HavaleEFT, "Havale/EFT" }
         };
+
+        private HttpServer _server;
+
+        public ExtTest()
+        {
+            InitializeComponent();
+        }
+
+        private void ExtTest_Load(object sender, EventArgs e)
+        {
+            _server = new HttpServer(new[] { ConfigurationManager.AppSettings["Prefix"] }, logTextBox, ConfigurationManager.AppSettings["ApiKey"]);
+            _server.Start();
+        }
+
+        private void ExtTest_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            _server.Stop();
+        }
     }
 }
