@@ -44,10 +44,10 @@ namespace InposExtTest
                 InposEcrSaleItem line = default(InposEcrSaleItem);
                 line.name = (string)saleItem.Name;
                 // Money goes to the register in cents and quantity in thousandths, so 2.5 units at
-                // 12.34 becomes multiplier 2500 and unitPrice 1234; the cast truncates, so a
-                // product just under a whole cent drops one.
-                line.unitPrice = (ulong)(toDouble((object)saleItem.UnitPriceAmount) * 100);
-                line.multiplier = (uint)(toDouble((object)saleItem.ItemQuantity) * 1000);
+                // 12.34 becomes multiplier 2500 and unitPrice 1234; the product is rounded, so
+                // 0.29 gives 29 even though the double comes out just under it.
+                line.unitPrice = (ulong)Math.Round(toDouble((object)saleItem.UnitPriceAmount) * 100);
+                line.multiplier = (uint)Math.Round(toDouble((object)saleItem.ItemQuantity) * 1000);
                 line.discountRate = 0;
                 line.discountAmount = 0;
                 line.section = (byte)section((string)saleItem.TaxGroupCode);
@@ -64,7 +64,7 @@ namespace InposExtTest
                     line.unitPrice = 0;
                     line.multiplier = 0;
                     line.discountRate = 0;
-                    line.discountAmount = (ulong)(toDouble((object)saleItem.PriceEffect.Amount) * 100);
+                    line.discountAmount = (ulong)Math.Round(toDouble((object)saleItem.PriceEffect.Amount) * 100);
                     line.section = 0;
                     line.unit = 0;
                     lines.Add(line);
@@ -79,7 +79,7 @@ namespace InposExtTest
                 cashback.unitPrice = 0;
                 cashback.multiplier = 0;
                 cashback.discountRate = 0;
-                cashback.discountAmount = (ulong)(toDouble((object)payload.Sale.PriceEffect.Amount) * 100);
+                cashback.discountAmount = (ulong)Math.Round(toDouble((object)payload.Sale.PriceEffect.Amount) * 100);
                 cashback.section = 0;
                 cashback.unit = 0;
                 lines.Add(cashback);

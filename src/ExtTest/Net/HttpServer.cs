@@ -135,9 +135,9 @@ namespace ExtTest.Net
                                     responseData.errorMessage = $"Z raporu komutu gönderme başarısız. Hata: {(int)statusZRpr} ({statusZRpr})\n{ErrorDetailString()}";
                                     break;
                                 case "Baglanti":
-                                    // Each Baglanti replaces the previous integration object. Its
-                                    // Close is not called here, so the old session is not released
-                                    // through this path.
+                                    // Each Baglanti replaces the previous integration object, whose
+                                    // session is closed first.
+                                    _entegrasyon?.Close();
                                     _entegrasyon = new InposEntegrasyon(requestData.SerialNumber, requestData.ListenIp, requestData.WaitSeconds);
                                     responseData.actionResult = _entegrasyon.Initialize();
                                     break;
