@@ -74,15 +74,15 @@ namespace InposExtTest
             // A sale-level discount goes last, after every item line.
             if (payload.Sale.PriceEffect != null)
             {
-                InposEcrSaleItem cashback = default(InposEcrSaleItem);
-                cashback.name = "";
-                cashback.unitPrice = 0;
-                cashback.multiplier = 0;
-                cashback.discountRate = 0;
-                cashback.discountAmount = (ulong)Math.Round(toDouble((object)payload.Sale.PriceEffect.Amount) * 100);
-                cashback.section = 0;
-                cashback.unit = 0;
-                lines.Add(cashback);
+                InposEcrSaleItem saleDiscount = default(InposEcrSaleItem);
+                saleDiscount.name = "";
+                saleDiscount.unitPrice = 0;
+                saleDiscount.multiplier = 0;
+                saleDiscount.discountRate = 0;
+                saleDiscount.discountAmount = (ulong)Math.Round(toDouble((object)payload.Sale.PriceEffect.Amount) * 100);
+                saleDiscount.section = 0;
+                saleDiscount.unit = 0;
+                lines.Add(saleDiscount);
             }
 
             foreach (var payment in payload.Sale.PaymentInformations)

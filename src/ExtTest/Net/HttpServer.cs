@@ -17,13 +17,13 @@ namespace ExtTest.Net
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly TextBox _logTextBox;
-        private readonly string _ApiKey;
+        private readonly string _apiKey;
         public InposEntegrasyon _entegrasyon = null;
 
-        public HttpServer(string[] prefixes, TextBox logTextBox, string ApiKey)
+        public HttpServer(string[] prefixes, TextBox logTextBox, string apiKey)
         {
             _logTextBox = logTextBox;
-            _ApiKey = ApiKey;
+            _apiKey = apiKey;
             foreach (string prefix in prefixes)
             {
                 _listener.Prefixes.Add(prefix);
@@ -99,12 +99,12 @@ namespace ExtTest.Net
                     RequestData requestData = JsonConvert.DeserializeObject<RequestData>(requestBody);
                     // A body that is not valid JSON throws here and is answered with 500. An empty
                     // body or a wrong key gets 400.
-                    if (requestData != null && requestData.ApiKey == _ApiKey)
+                    if (requestData != null && requestData.ApiKey == _apiKey)
                     {
                         ResponseData responseData = new ResponseData()
                         {
                         };
-                        SecitonDataResponseModal secitonDataResponseModal = new SecitonDataResponseModal();
+                        SectionDataResponseModel sectionDataResponseModel = new SectionDataResponseModel();
                         responseData.methodName = requestData.MethodName;
 
                         // Every method except Baglanti needs an integration object, which only
@@ -130,9 +130,9 @@ namespace ExtTest.Net
                                     responseData.errorMessage = $"Hata: {(int)status} ({status})\n{ErrorDetailString()}";
                                     break;
                                 case "ZRaporu":
-                                    InposExtError statusZRpr = InposExt.ZReport();
-                                    responseData.inposError = statusZRpr;
-                                    responseData.errorMessage = $"Z raporu komutu gönderme başarısız. Hata: {(int)statusZRpr} ({statusZRpr})\n{ErrorDetailString()}";
+                                    InposExtError zReportStatus = InposExt.ZReport();
+                                    responseData.inposError = zReportStatus;
+                                    responseData.errorMessage = $"Z raporu komutu gönderme başarısız. Hata: {(int)zReportStatus} ({zReportStatus})\n{ErrorDetailString()}";
                                     break;
                                 case "Baglanti":
                                     // Each Baglanti replaces the previous integration object, whose
@@ -169,9 +169,9 @@ namespace ExtTest.Net
                                     responseData.actionResult = _entegrasyon.DeleteLastItem();
                                     break;
                                 case "XRaporu":
-                                    InposExtError statusXRprt = InposExt.XReport();
-                                    responseData.inposError = statusXRprt;
-                                    responseData.errorMessage = $"X raporu komutu gönderildi. Hata: {(int)statusXRprt} ({statusXRprt})\n{ErrorDetailString()}";
+                                    InposExtError xReportStatus = InposExt.XReport();
+                                    responseData.inposError = xReportStatus;
+                                    responseData.errorMessage = $"X raporu komutu gönderildi. Hata: {(int)xReportStatus} ({xReportStatus})\n{ErrorDetailString()}";
                                     break;
                                 case "AddSale":
                                     // The body is deserialized a second time into the item model.
@@ -185,7 +185,7 @@ namespace ExtTest.Net
                                     try
                                     {
                                         // Debug log
-                                        Log($"Gelen JSON: {(string.IsNullOrEmpty(_ApiKey) ? requestBody : requestBody.Replace(_ApiKey, "***"))}");
+                                        Log($"Gelen JSON: {(string.IsNullOrEmpty(_apiKey) ? requestBody : requestBody.Replace(_apiKey, "***"))}");
 
                                         var endSaleRequest = JsonConvert.DeserializeObject<EndSaleModel>(requestBody);
 
@@ -226,7 +226,7 @@ namespace ExtTest.Net
                                     }
                                     break;
                                 case "Kisim":
-                                    secitonDataResponseModal.methodName = "Kisim";
+                                    sectionDataResponseModel.methodName = "Kisim";
                                     var sections = new System.Collections.Generic.List<Section>();
                                     string sectionsError = null;
                                     // Sections 1 to 8 are read in order and the loop stops at the
@@ -253,8 +253,8 @@ namespace ExtTest.Net
                                         // of "20" becomes 0.2 and "1" becomes 0.01.
                                         sections.Add(new Section { SectionId = sec, VatRate = vatPercent / 100f });
                                     }
-                                    secitonDataResponseModal.Sections = sections;
-                                    secitonDataResponseModal.errorMessage = sectionsError;
+                                    sectionDataResponseModel.Sections = sections;
+                                    sectionDataResponseModel.errorMessage = sectionsError;
                                     break;
 
                                 default:
@@ -266,7 +266,7 @@ namespace ExtTest.Net
                         // Kisim replies with the section model instead of ResponseData, so for
                         // that method the inposError and actionResult fields never appear in the
                         // reply.
-                        byte[] buffer = Encoding.UTF8.GetBytes(requestData.MethodName=="Kisim"?JsonConvert.SerializeObject(secitonDataResponseModal):JsonConvert.SerializeObject(responseData));
+                        byte[] buffer = Encoding.UTF8.GetBytes(requestData.MethodName=="Kisim"?JsonConvert.SerializeObject(sectionDataResponseModel):JsonConvert.SerializeObject(responseData));
                         context.Response.ContentType = "application/json";
                         context.Response.ContentLength64 = buffer.Length;
                         context.Response.OutputStream.Write(buffer, 0, buffer.Length);
@@ -382,7 +382,7 @@ namespace ExtTest.Net
             public InposEntegrasyon.ActionResult actionResult { get; set; }
         }
 
-        public class SecitonDataResponseModal
+        public class SectionDataResponseModel
         {
             public string methodName { get; set; }
             public System.Collections.Generic.List<Section> Sections { get; set; }
