@@ -18,7 +18,7 @@ namespace ExtTest.Net
         private readonly HttpListener _listener = new HttpListener();
         private readonly TextBox _logTextBox;
         private readonly string _apiKey;
-        public InposEntegrasyon _entegrasyon = null;
+        public InposEntegrasyon _entegrasyon;
 
         public HttpServer(string[] prefixes, TextBox logTextBox, string apiKey)
         {
@@ -31,15 +31,15 @@ namespace ExtTest.Net
         }
 
         /// <summary>
-        /// Gives an empty string when the library reports no error detail, so the messages above
-        /// then end with just a newline.
+        /// Gives an empty string when the library reports no error detail, so the messages in
+        /// ProcessRequest then end with just a newline.
         /// </summary>
         public string ErrorDetailString()
         {
             InposExtErrorDetail detail = InposExt.ErrorDetail();
             if (detail == InposExtErrorDetail.InposExtErrorDetail_NONE)
                 return "";
-            return $"Hata Detayı: {(int)detail} ({detail.ToString()})";
+            return $"Hata Detayı: {(int)detail} ({detail})";
         }
 
         public void Start()
@@ -101,9 +101,7 @@ namespace ExtTest.Net
                     // body or a wrong key gets 400.
                     if (requestData != null && requestData.ApiKey == _apiKey)
                     {
-                        ResponseData responseData = new ResponseData()
-                        {
-                        };
+                        ResponseData responseData = new ResponseData();
                         SectionDataResponseModel sectionDataResponseModel = new SectionDataResponseModel();
                         responseData.methodName = requestData.MethodName;
 
@@ -206,11 +204,10 @@ namespace ExtTest.Net
                                         }
                                         if (endSaleRequest.AcquirerId != null)
                                         {
-                                            int? acqId = endSaleRequest.AcquirerId;
                                             // The integer is cast without a range check, so any
                                             // value reaches AddPayment as an Acquirer. A null
                                             // AcquirerId passes null instead.
-                                            Acquirer acquirer = (Acquirer)acqId;
+                                            Acquirer acquirer = (Acquirer)endSaleRequest.AcquirerId;
                                             responseData.actionResult = _entegrasyon.AddPayment(paymentType, endSaleRequest.PaymentAmount, acquirer);
                                         }
                                         else
@@ -221,7 +218,7 @@ namespace ExtTest.Net
                                     catch (Exception ex)
                                     {
                                         Log($"Hata Detayı: {ex.Message}");
-                                        Log($"Tam Hata: {ex.ToString()}");
+                                        Log($"Tam Hata: {ex}");
                                         responseData.actionResult = InposEntegrasyon.ActionResult.ReturnError("Ödeme işleminde hata: " + ex.Message);
                                     }
                                     break;
@@ -275,7 +272,7 @@ namespace ExtTest.Net
                     else
                     {
                         context.Response.StatusCode = (int)HttpStatusCode.BadRequest;
-                        string responseString = $"Geçersiz API anahtarı veya istek verisi!";
+                        string responseString = "Geçersiz API anahtarı veya istek verisi!";
                         byte[] buffer = Encoding.UTF8.GetBytes(responseString);
                         context.Response.ContentLength64 = buffer.Length;
                         context.Response.OutputStream.Write(buffer, 0, buffer.Length);
@@ -285,7 +282,7 @@ namespace ExtTest.Net
                 else
                 {
                     context.Response.StatusCode = (int)HttpStatusCode.MethodNotAllowed;
-                    string responseString = $"Geçersiz istek!";
+                    string responseString = "Geçersiz istek!";
                     byte[] buffer = Encoding.UTF8.GetBytes(responseString);
                     context.Response.ContentLength64 = buffer.Length;
                     context.Response.OutputStream.Write(buffer, 0, buffer.Length);
@@ -295,7 +292,7 @@ namespace ExtTest.Net
             catch (Exception ex)
             {
                 context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
-                string responseString = $"Hata oluştu!" + Environment.NewLine + ex.Message;
+                string responseString = "Hata oluştu!" + Environment.NewLine + ex.Message;
                 byte[] buffer = Encoding.UTF8.GetBytes(responseString);
                 context.Response.ContentLength64 = buffer.Length;
                 context.Response.OutputStream.Write(buffer, 0, buffer.Length);
